@@ -18,7 +18,7 @@ namespace ManagementConsole.Business
         #region Constants
 
         private const string c_InvalidKeyExceptionMsg = "is an invalid Product Key";
-        private const string c_ProdcutKeyErrorMsgSeparator = " ";
+        private const string c_ProductKeyErrorMsgSeparator = " ";
         private const string c_BCPMDeviceDatabaseLabel = "BCPM";
 
         #endregion Constants
@@ -271,7 +271,7 @@ namespace ManagementConsole.Business
             string errorMessage;
             if (exceptionMsg.Contains(c_InvalidKeyExceptionMsg))
             {
-                String invalidKey = exceptionMsg.Substring(0, exceptionMsg.IndexOf(c_ProdcutKeyErrorMsgSeparator));
+                String invalidKey = exceptionMsg.Substring(0, exceptionMsg.IndexOf(c_ProductKeyErrorMsgSeparator));
                 errorMessage = String.Format(LicenseManagerResources.loc_InvalidProductKeyEntered, invalidKey);
             }
             else
