@@ -84,8 +84,7 @@ namespace ManagementConsole.Business
                 DataTable licenseCountTbl = baseDataService.GetDataTable(licenseCountSql);
                 if (licenseCountTbl != null)
                 {
-                    double licenseCount = System.Convert.ToDouble(licenseCountTbl.Rows[0]["LicenseCount"].ToString());
-                    return (float)licenseCount;
+                    return (float)System.Convert.ToDouble(licenseCountTbl.Rows[0]["LicenseCount"].ToString());
                 }
                 else
                 {
@@ -129,8 +128,7 @@ namespace ManagementConsole.Business
                 catch
                 {
                 }
-                ManagementConsoleException nex = new ManagementConsoleException(ex.ToString());
-                throw nex;
+                throw new ManagementConsoleException(ex.ToString());
             }
         }
 
@@ -165,8 +163,7 @@ namespace ManagementConsole.Business
                 DataTable countDevicesTbl = baseDataService.GetDataTable(countDevicessql);
                 if (countDevicesTbl != null)
                 {
-                    double licenseCount = System.Convert.ToDouble(countDevicesTbl.Rows[0]["LicenseCount"].ToString());
-                    return licenseCount;
+                    return System.Convert.ToDouble(countDevicesTbl.Rows[0]["LicenseCount"].ToString());
                 }
                 else
                 {
